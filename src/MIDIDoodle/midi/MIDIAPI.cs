@@ -57,6 +57,7 @@ namespace WpfMIDIProcessor.midi
         const int MAXPNAMELEN = 32;
         internal const int MMSYSERR_NOERROR = (0);
         internal const int CALLBACK_FUNCTION = 0x00030000;
+        internal const int MIM_DATA = (int)WIMMessages.MM_MIM_DATA;
 
         [DllImport("winmm.dll")]
         private static extern uint midiOutOpen(
