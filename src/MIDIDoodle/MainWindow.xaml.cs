@@ -86,7 +86,7 @@ namespace WpfMIDIProcessor
                         break;
                 }
 
-                if ((type == 0xb0 && ((cc == point.Xcc || cc == point.Ycc) && SelectedChannel == 0) || ch == SelectedChannel) ) {
+                if (type == 0xb0 && (cc == point.Xcc || cc == point.Ycc) && (SelectedChannel == 0 || ch == SelectedChannel)) {
                     if (SelectedChannel == 0)
                         point.Channel = ch;
                     if (cc == point.Xcc)

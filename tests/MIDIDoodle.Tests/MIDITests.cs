@@ -36,9 +36,11 @@ namespace WpfMIDIProcessor.Tests
         {
             Assert.Equal(0x90, MIDIAPI.getTypeFromMidi(0x00643C93));
             Assert.Equal(0xF8, MIDIAPI.getTypeFromMidi(0xF8));
+            Assert.Equal(0xF2, MIDIAPI.getTypeFromMidi(0x002010F2));
 
             Assert.Equal("Note On", MIDIAPI.getType(0x90, 0x3C));
             Assert.Equal("Pitch Wheel", MIDIAPI.getType(0xE0, 0));
+            Assert.Equal("Song Position Pointer", MIDIAPI.getType(0xF2, 0x10).Trim());
             Assert.Equal("Main Volume", MIDIAPI.getType(0xB0, 7));
             Assert.Equal("Control 003", MIDIAPI.getType(0xB0, 3));
         }

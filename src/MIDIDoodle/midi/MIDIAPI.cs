@@ -309,7 +309,7 @@ namespace WpfMIDIProcessor.midi
         {
             int firstNibble = dwParam1 & 0xFF;
             if (firstNibble >= 0xF0)
-                return dwParam1;
+                return firstNibble;
             else
                 return firstNibble & 0xF0;
 
