@@ -41,11 +41,15 @@ namespace WpfMIDIProcessor
             cbOnTop.IsChecked = "True".Equals( iniFile.IniReadValue("Window","AlwaysOnTop"));
             tbX.Text = iniFile.IniReadValue("Controllers", "Xcc");
             tbY.Text = iniFile.IniReadValue("Controllers", "Ycc");
-            cbChannel.SelectedItem = iniFile.IniReadValue("Controllers", "Channel");
+            string channel = iniFile.IniReadValue("Controllers", "Channel");
+            if (cbChannel.Items.Contains(channel))
+                cbChannel.SelectedItem = channel;
             string inDev = iniFile.IniReadValue("Devices", "MIDIN");
             string outDev = iniFile.IniReadValue("Devices", "MIDIOUT");
-            cbMidiIn.SelectedItem = inDev;
-            cbMidiOut.SelectedItem = outDev;
+            if (cbMidiIn.Items.Contains(inDev))
+                cbMidiIn.SelectedItem = inDev;
+            if (cbMidiOut.Items.Contains(outDev))
+                cbMidiOut.SelectedItem = outDev;
         }
 
         private int SelectedChannel
@@ -65,6 +69,8 @@ namespace WpfMIDIProcessor
                     Dispatcher.Invoke(new MIDIAPI.MidiInProcDelegate(MidiProc), new object[] { hMidiIn, wMsg, dwInstance, dwParam1, dwParam2 });
                     return;
                 }
+                if (midi == null)
+                    return;
 
                 int cc = (dwParam1 >> 8) & 0xff;
                 int val = (dwParam1 >> 16) & 0xff;
