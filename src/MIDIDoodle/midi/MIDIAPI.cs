@@ -101,7 +101,7 @@ namespace WpfMIDIProcessor.midi
         private static extern int midiInReset(IntPtr hMidiIn);
 
         [DllImport("winmm.dll", SetLastError = true)]
-        private static extern int midiOutReset(IntPtr hMidiIn);
+        private static extern int midiOutReset(IntPtr hMidiOut);
 
 
 
@@ -197,10 +197,10 @@ namespace WpfMIDIProcessor.midi
             string[] returnMe = new string[midiOutGetNumDevs()];
             for (int x = 0; x < midiOutGetNumDevs(); x++)
             {
-                MIDIAPI.MIDIOUTCAPS mic = new MIDIAPI.MIDIOUTCAPS();
+                MIDIAPI.MIDIOUTCAPS moc = new MIDIAPI.MIDIOUTCAPS();
 
-                midiOutGetDevCaps((IntPtr)x, out mic, Marshal.SizeOf(mic));
-                returnMe[x] = string.Format("{0:D2} {1}", x, mic.szPname);
+                midiOutGetDevCaps((IntPtr)x, out moc, Marshal.SizeOf(moc));
+                returnMe[x] = string.Format("{0:D2} {1}", x, moc.szPname);
             }
             return returnMe;
         }
@@ -307,11 +307,11 @@ namespace WpfMIDIProcessor.midi
 
         public static int getTypeFromMidi(int dwParam1)
         {
-            int firstNibble = dwParam1 & 0xFF;
-            if (firstNibble >= 0xF0)
-                return firstNibble;
+            int status = dwParam1 & 0xFF;
+            if (status >= 0xF0)
+                return status;
             else
-                return firstNibble & 0xF0;
+                return status & 0xF0;
 
         }
     }
