@@ -126,7 +126,6 @@ namespace WpfMIDIProcessor.midi
         private static Dictionary<int, string> fillTables()
         {
             Dictionary<int, string> returnMe = new Dictionary<int, string>();
-            returnMe.Clear();
 
             returnMe.Add(1, "Modulation Wheel");
             returnMe.Add(2, "Breath Controller");
@@ -224,7 +223,7 @@ namespace WpfMIDIProcessor.midi
 
         public bool OpenIn(int id)
         {
-            return (midiInOpen(out handleMIDIIn, id, _MidiInProc, (IntPtr)0, CALLBACK_FUNCTION) == MMSYSERR_NOERROR);
+            return (midiInOpen(out handleMIDIIn, id, _MidiInProc, IntPtr.Zero, CALLBACK_FUNCTION) == MMSYSERR_NOERROR);
         }
 
         public bool OpenOut(int id)
