@@ -83,8 +83,8 @@ namespace WpfMIDIProcessor.widgets
         {
             double w = canvas.ActualWidth / 2;
             double h = canvas.ActualHeight / 2;
-            ScreenX = w + ((canvas.ActualWidth / 2) * X);
-            ScreenY = h + ((canvas.ActualHeight / 2) * Y);
+            ScreenX = w + (w * X);
+            ScreenY = h + (h * Y);
             Move();
         }
 
@@ -92,8 +92,8 @@ namespace WpfMIDIProcessor.widgets
         {
             double w = canvas.ActualWidth / 2;
             double h = canvas.ActualHeight / 2;
-            X = ((ScreenX - w ) / (canvas.ActualWidth / 2));
-            Y = ((ScreenY - h ) / (canvas.ActualHeight / 2));
+            X = ((ScreenX - w ) / w);
+            Y = ((ScreenY - h ) / h);
             Move();
         }
     }
